@@ -65,6 +65,8 @@ namespace Legendas230 {
                 item.SetBitmap(bmp);
 
                 rootMenu = e.Menu.AddItem("Baixar legendas em português (Europa)", "menu_legendas_portugal", "Baixar melhores legendas (Portugal)");
+                myStream.Close();
+                bmp.Dispose();
                 myStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Legendas230.portuguese.bmp");
                 bmp = new Bitmap(myStream);
                 bmp.MakeTransparent(Color.White);
@@ -78,6 +80,8 @@ namespace Legendas230 {
                 item.SetBitmap(bmp);
 
                 rootMenu = e.Menu.AddItem("Baixar legendas em Inglês", "menu_legendas_ingles", "Baixar melhores legendas (Inglês)");
+                myStream.Close();
+                bmp.Dispose();
                 myStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Legendas230.english.bmp");
                 bmp = new Bitmap(myStream);
                 bmp.MakeTransparent(Color.White);
