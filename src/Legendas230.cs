@@ -106,8 +106,8 @@ namespace Legendas230 {
             // CodeBase is a file URI, so its path is unescaped here; for example, %20 becomes a
             // space. This lets the helper be found beside this assembly rather than in the current
             // directory.
-            string dir = Assembly.GetExecutingAssembly().CodeBase;
-            UriBuilder uri = new UriBuilder(dir);
+            string codeBase = Assembly.GetExecutingAssembly().CodeBase;
+            UriBuilder uri = new UriBuilder(codeBase);
             string path = Uri.UnescapeDataString(uri.Path);
 
             // Each case differs only in the number and in "melhor" or "top" passed to the helper.
